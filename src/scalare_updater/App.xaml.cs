@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace scalare_updater
+{
+    public partial class App : Application
+    {
+    }
+}
