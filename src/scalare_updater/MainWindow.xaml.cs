@@ -77,6 +77,11 @@ namespace scalare_updater
         {
             Dispatcher.BeginInvoke(new Action(() =>
             {
+                if (e.Error != null || e.Cancelled)
+                {
+                    lblStatus.Text = "Error !";
+                    return;
+                }
                 lblStatus.Text = "Completed";
                 try
                 {
@@ -84,6 +89,7 @@ namespace scalare_updater
                 }
                 catch (Exception)
                 {
+                    lblStatus2.Text = "Error !";
                 }
             }));
         }
