@@ -11,7 +11,7 @@ namespace scalare_updater
 {
     public partial class MainWindow : Window
     {
-        private string mypath;
+        private string downloadPath;
         private string zipPath;
         private string extractPath;
         private DispatcherTimer timerDel;
@@ -23,7 +23,7 @@ namespace scalare_updater
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            mypath = AppDomain.CurrentDomain.BaseDirectory + "\\scalare_update.zip";
+            downloadPath = AppDomain.CurrentDomain.BaseDirectory + "\\scalare_update.zip";
             zipPath = AppDomain.CurrentDomain.BaseDirectory + "\\scalare_update.zip";
             extractPath = AppDomain.CurrentDomain.BaseDirectory;
 
@@ -54,7 +54,7 @@ namespace scalare_updater
                     client.CachePolicy = new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
                     client.DownloadProgressChanged += client_DownloadProgressChanged;
                     client.DownloadFileCompleted += client_DownloadFileCompleted;
-                    client.DownloadFileAsync(new Uri("http://updates.example/scalare/download/scalare_update.zip"), mypath);
+                    client.DownloadFileAsync(new Uri("http://updates.example/scalare/download/scalare_update.zip"), downloadPath);
                 }
             };
             worker.RunWorkerAsync();
