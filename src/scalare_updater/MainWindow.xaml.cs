@@ -127,7 +127,7 @@ namespace scalare_updater
         {
             if (e.EventType == ZipProgressEventType.Extracting_EntryBytesWritten)
             {
-                progBar2.Value = (int)(e.BytesTransferred * 100 / e.TotalBytesToTransfer);
+                progBar2.Value = e.BytesTransferred * 100 / e.TotalBytesToTransfer;
                 if (progBar2.Value >= 100)
                 {
                     lblStatus2.Text = "Completed";
